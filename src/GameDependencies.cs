@@ -45,7 +45,7 @@ internal sealed class GameDependencies
                 // Types arrive sorted by full name, so patches apply in the same order on every
                 // run; an exception partway through reaches the catch, which unpatches whatever
                 // was already applied.
-                foreach (var type in types) harmony.CreateClassProcessor(type, true).Patch();
+                foreach (var type in types) harmony.CreateClassProcessor(type).Patch();
                 // Runs only after every class is patched; if it throws, the patches are rolled
                 // back too.
                 afterPatch?.Invoke();
@@ -83,7 +83,7 @@ internal sealed class GameDependencies
             .OrderBy(t => t.FullName, StringComparer.Ordinal).ToArray();
         foreach (var type in types)
         {
-            var merged = type.GetMergedFromType();
+            var merged = HarmonyMethodExtensions.GetMergedFromType(type);
             foreach (var patch in AccessTools.GetDeclaredMethods(type))
             {
                 var attrs = patch.GetCustomAttributes(true);
@@ -96,7 +96,7 @@ internal sealed class GameDependencies
                     if (patch.IsDefined(typeof(HarmonyPatch), true)) misses.Add(type.Name + "." + patch.Name + " (no patch kind)");
                     continue;
                 }
-                var sources = patch.GetFromMethod();
+                var sources = HarmonyMethodExtensions.GetFromMethod(patch);
                 // Only one named target per patch method can be checked, so more is reported
                 // rather than guessed.
                 if (sources.Count(a => a.methodName != null) > 1) { misses.Add(type.Name + "." + patch.Name + " (multiple targets unsupported)"); continue; }
@@ -158,7 +158,7 @@ internal sealed class GameDependencies
             // A ref parameter on the original is compared by its element type.
             if (bound != null && bound.IsByRef) bound = bound.GetElementType();
             // by reference: exact type only; by value: assignable from the original's type.
-            if (bound != null && (byRef ? value != bound : !value.IsAssignableFrom(bound))) continue;
+            if (bound != null && (byRef ? value == bound : value.IsAssignableFrom(bound))) continue;
             misses.Add(original.DeclaringType.Name + "." + original.Name + ":" + name + " (missing or incompatible parameter for " + patch.DeclaringType.Name + "." + patch.Name + ")");
         }
     }

@@ -19,7 +19,7 @@ internal static class GameFields
         System.Collections.Generic.Dictionary<ZoneSystem.SectorIndex, System.Collections.Generic.List<ZDO>>> Portals =
         AccessTools.FieldRefAccess<ZDOMan,
             System.Collections.Generic.Dictionary<ZoneSystem.SectorIndex, System.Collections.Generic.List<ZDO>>>(
-            "m_portals");
+            "m_portalObjects");
 
     /// <summary>The set of zones the world has generated. Read-only access; do not write.</summary>
     internal static AccessTools.FieldRef<ZoneSystem, System.Collections.Generic.HashSet<Vector2s>> GeneratedZones =

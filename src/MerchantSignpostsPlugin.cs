@@ -1,7 +1,6 @@
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;

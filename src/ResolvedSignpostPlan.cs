@@ -290,7 +290,7 @@ namespace MerchantSignposts
                 Omissions[item.Identity] = context;
             else
                 Omissions.Remove(item.Identity);
-            var outcome = selected.Outcome == PlacementSearch.Outcome.Clear
+            var outcome = selected.Outcome == PlacementSearch.Outcome.Placed
                 ? ResolvedOutcome.Placed
                 : selected.Outcome == PlacementSearch.Outcome.Pending
                     ? ResolvedOutcome.Pending
