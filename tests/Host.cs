@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BepInEx.Bootstrap;
 using MerchantSignposts;
@@ -43,6 +45,21 @@ internal sealed class Host : IDisposable
         if (Game.Running) Game.Run(1f);
         return _output.ToString().Substring(mark);
     }
+
+    /// <summary>Moves the local player there; the zones around it spawn.</summary>
+    internal string Goto(Vector3 point) =>
+        Type(string.Format(CultureInfo.InvariantCulture, "goto {0} {1}", point.x, point.z));
+
+    /// <summary>Every object of the prefab in the world.</summary>
+    internal static List<ZDO> Pieces(string prefab)
+    {
+        var pieces = new List<ZDO>();
+        ZdoSweep.Collect(prefab, pieces);
+        return pieces;
+    }
+
+    /// <summary>The plug-in's boards (signs that carry a merchant location).</summary>
+    internal static List<ZDO> Boards() => Pieces("sign").FindAll(zdo => zdo.GetString("MerchantSignposts.location").Length > 0);
 
     public void Dispose()
     {
