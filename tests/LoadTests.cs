@@ -45,6 +45,7 @@ public class LoadTests
             Assert.Contains("sweep Vendor_BlackForest", host.Output.Substring(mark));
         }
         finally { host.Dispose(); }
+        Assert.Null(typeof(ZNet).GetField(nameof(ZNet.WorldSaveStarted), BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(MerchantSignpostsPlugin.PluginGuid));
     }
 

@@ -20,6 +20,11 @@ public class TriggerTests
         ZDO board = Host.Pieces("sign").Single();
         Assert.True(board.GetBool("MerchantSignposts.manual"));
         Assert.Single(Host.Pieces("wood_pole_log"));
+
+        // A sign the plug-in built is never a trigger.
+        board.Set(ZDOVars.s_text, "!signpost Hildir");
+        Assert.DoesNotContain("trigger 'Hildir'", host.Type("wait 3"));
+        Assert.Single(Host.Pieces("sign"));
     }
 
     [Fact]
@@ -78,13 +83,19 @@ public class TriggerTests
         using var host = new Host();
         var plan = SignpostPlan.Get();
         var point = plan.All.Where(p => p.LocationPrefab == "Vendor_BlackForest").OrderByDescending(p => p.Index).First();
+        var other = plan.All.First(p => p.LocationPrefab == "Vendor_BlackForest" && p.InstanceId != point.InstanceId);
         int camps = plan.Instances.Count(i => i.Prefab == "Vendor_BlackForest");
+        MerchantSignpostsPlugin.CommitmentEnabled.Value = false;
+        host.Goto(other.Position);
+        Assert.Contains(Host.Boards(), b => b.GetString("MerchantSignposts.identity") == SignpostPlan.Identity(other));
+        MerchantSignpostsPlugin.CommitmentEnabled.Value = true;
         string output = host.Goto(point.Position) + host.Type("wait 2");
         Assert.Matches($@"\[MerchantSignposts\] committed Haldor at \S+ on Player's sighting, {camps - 1} candidates discarded", output);
         ZDO board = Host.Boards().Single(b => b.GetString("MerchantSignposts.identity") == SignpostPlan.Identity(point));
         Assert.True(board.GetBool("MerchantSignposts.seen"));
         Assert.Single(ZoneSystem.instance.m_locationInstances.Values, i => i.m_location.m_prefabName == "Vendor_BlackForest");
         Assert.Contains("  candidates=24 ", host.Type("signpost plan Haldor"));
+        Assert.DoesNotContain(Host.Boards(), b => b.GetString("MerchantSignposts.identity") == SignpostPlan.Identity(other));
     }
 
     [Fact]
