@@ -79,7 +79,6 @@ public class ZPackage
     public void SetPos(int pos) => _stream.Position = pos;
 
     public void Write(int value) => _writer.Write(value);
-    public void Write(long value) => _writer.Write(value);
     public void Write(float value) => _writer.Write(value);
     public void Write(string value) => _writer.Write(value);
     public void Write(byte[] value) { _writer.Write(value.Length); _writer.Write(value); }
@@ -88,7 +87,6 @@ public class ZPackage
     public void Write(ZDOID id) { _writer.Write(id.UserID); _writer.Write(id.ID); }
 
     public int ReadInt() => _reader.ReadInt32();
-    public long ReadLong() => _reader.ReadInt64();
     public float ReadSingle() => _reader.ReadSingle();
     public string ReadString() => _reader.ReadString();
     public byte[] ReadByteArray() => _reader.ReadBytes(_reader.ReadInt32());

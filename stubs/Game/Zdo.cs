@@ -32,19 +32,10 @@ public class ZDO
     public Vector3 GetPosition() => _position;
     public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rotation) => _rotation = rotation;
-    public long GetOwner() => _owner;
     public void SetOwner(long uid) => _owner = uid;
-
-    public void SetPosition(Vector3 position)
-    {
-        Vector2s from = ZoneSystem.GetZone(_position);
-        _position = position;
-        if (Registered) ZDOMan.instance.Moved(this, from);
-    }
 
     public void Set(string name, string value) => Put(name.GetStableHashCode(), value ?? "");
     public void Set(string name, bool value) => Put(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Put(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Put(name.GetStableHashCode(), value);
     public void Set(int hash, string value) => Put(hash, value ?? "");
     public void Set(int hash, float value) => Put(hash, value);
@@ -54,7 +45,6 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
@@ -203,12 +193,6 @@ public class ZDOMan
                 if (zdo.GetPrefab() == hash) zdos.Add(zdo);
         }
         return index >= m_objectsBySector.Length;
-    }
-
-    internal void Moved(ZDO zdo, Vector2s from)
-    {
-        Sector(from).Remove(zdo);
-        Sector(ZoneSystem.GetZone(zdo.GetPosition())).Add(zdo);
     }
 
     private void Register(ZDO zdo)
