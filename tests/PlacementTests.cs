@@ -60,6 +60,19 @@ public class PlacementTests
     }
 
     [Fact]
+    public void ASweepRepairsAPlannedBoardsEditedTextAndAuthorship()
+    {
+        using var host = new Host(NoCommitment);
+        host.Goto(Spoke()[0].Position);
+        ZDO board = Host.Boards().Single();
+        board.Set(ZDOVars.s_text, "graffiti");
+        board.Set(ZDOVars.s_author, "Someone");
+        Assert.Contains("repaired=1", host.Type("signpost sweep"));
+        Assert.Equal("<color=#E3B341>Haldor</color>", board.GetString(ZDOVars.s_text));
+        Assert.Equal("", board.GetString(ZDOVars.s_author));
+    }
+
+    [Fact]
     public void NoUnseenSignpostStaysWithinAWorkbenchsRange()
     {
         using var host = new Host(NoCommitment);
