@@ -96,13 +96,17 @@ public static class Game
     public static string BreakNearest()
     {
         Vector3 at = Player.m_localPlayer.transform.position;
-        var pieces = new HashSet<int>(ZNetScene.instance.m_prefabs.Where(p => p.GetComponent<WearNTear>() != null).Select(p => p.name.GetStableHashCode()));
-        var found = new List<ZDO>();
-        foreach (GameObject prefab in ZNetScene.instance.m_prefabs.Where(p => pieces.Contains(p.name.GetStableHashCode())))
+        ZDO nearest = null;
+        string name = null;
+        foreach (GameObject prefab in ZNetScene.instance.m_prefabs.Where(p => p.GetComponent<WearNTear>() != null))
+        {
+            var found = new List<ZDO>();
             for (int index = 0; !ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab.name, found, ref index);) { }
-        ZDO nearest = found.Where(z => Vector3.Distance(z.GetPosition(), at) < 4f).OrderBy(z => Vector3.Distance(z.GetPosition(), at)).FirstOrDefault();
+            foreach (ZDO zdo in found)
+                if (Vector3.Distance(zdo.GetPosition(), at) < (nearest == null ? 4f : Vector3.Distance(nearest.GetPosition(), at)))
+                    (nearest, name) = (zdo, prefab.name);
+        }
         if (nearest == null) return null;
-        string name = ZNetScene.instance.m_prefabs.First(p => p.name.GetStableHashCode() == nearest.GetPrefab()).name;
         ZDOMan.instance.DestroyZDO(nearest);
         return $"{name} {nearest.m_uid}";
     }
