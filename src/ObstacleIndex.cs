@@ -62,8 +62,9 @@ internal sealed class ObstacleIndex
         {
             GameObject prefab = configuration.m_prefab;
             if (!configuration.m_enable || prefab == null) continue;
-            // A prefab listed in several vegetation entries is measured once.
-            if (!queried.Add(prefab.name)) continue;
+            // A prefab listed in several vegetation entries is indexed once, but every entry's
+            // scale range counts toward the reach.
+            bool repeated = !queried.Add(prefab.name);
             if (!SignpostBuilder.TryMeasure(prefab, out Bounds bounds)) continue;
             if (prefab.GetComponent<ZNetView>() == null)
             {
@@ -82,7 +83,7 @@ internal sealed class ObstacleIndex
             index._maximumReach = Mathf.Max(index._maximumReach,
                 footprint * Mathf.Max(Mathf.Abs(configuration.m_scaleMin),
                     Mathf.Abs(configuration.m_scaleMax)));
-            index._measured.Add((prefab.name.GetStableHashCode(), bounds));
+            if (!repeated) index._measured.Add((prefab.name.GetStableHashCode(), bounds));
         }
 
         index.MeasureStations();
