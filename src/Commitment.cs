@@ -56,12 +56,12 @@ internal static class Commitment
 
         foreach (var piece in boards)
         {
-            var location = piece.GetString("MerchantSignposts.location");
+            var location = piece.GetString(SignpostBuilder.LocationKey);
             if (location.Length == 0 ||
-                piece.GetBool("MerchantSignposts.manual") ||
-                !piece.GetVec3("MerchantSignposts.origin", out _) ||
-                piece.GetBool("MerchantSignposts.retired") ||
-                piece.GetBool("MerchantSignposts.seen"))
+                piece.GetBool(SignpostBuilder.ManualKey) ||
+                !piece.GetVec3(SignpostBuilder.OriginKey, out _) ||
+                piece.GetBool(SignpostBuilder.RetiredKey) ||
+                piece.GetBool(SignpostBuilder.SeenKey))
             {
                 continue;
             }
@@ -78,9 +78,9 @@ internal static class Commitment
 
                 // The board is marked seen before committing, so later passes skip it even when
                 // Commit changes nothing; the first player in range is credited.
-                Mark(piece, "MerchantSignposts.seen");
+                Mark(piece, SignpostBuilder.SeenKey);
                 Reconciler.RequestExtendingSweep();
-                Commit(location, piece.GetVec3("MerchantSignposts.target", Vector3.zero), entry.name);
+                Commit(location, piece.GetVec3(SignpostBuilder.TargetKey, Vector3.zero), entry.name);
                 break;
             }
         }

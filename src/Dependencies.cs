@@ -120,11 +120,11 @@ internal static class Merchants
 
     internal static string ExpectedText(ZDO board)
     {
-        var locationPrefab = board.GetString("MerchantSignposts.location");
+        var locationPrefab = board.GetString(SignpostBuilder.LocationKey);
         var known = TryLabel(locationPrefab, out var label);
         // A retired board keeps text even when its merchant has left the table, falling back to
         // the prefab name.
-        if (board.GetBool("MerchantSignposts.retired"))
+        if (board.GetBool(SignpostBuilder.RetiredKey))
             return RetiredText(locationPrefab, label ?? locationPrefab);
         // Null means no expected text: an active board whose merchant is not configured.
         if (!known) return null;

@@ -68,10 +68,10 @@ internal static class DestroyedStore
         Sync();
         var marker = new DestroyedMarker
         {
-            Identity = piece.GetString("MerchantSignposts.identity"),
-            LocationPrefab = piece.GetString("MerchantSignposts.location"),
-            Target = piece.GetVec3("MerchantSignposts.target", Vector3.zero),
-            Origin = piece.GetVec3("MerchantSignposts.origin", piece.GetPosition()),
+            Identity = piece.GetString(SignpostBuilder.IdentityKey),
+            LocationPrefab = piece.GetString(SignpostBuilder.LocationKey),
+            Target = piece.GetVec3(SignpostBuilder.TargetKey, Vector3.zero),
+            Origin = piece.GetVec3(SignpostBuilder.OriginKey, piece.GetPosition()),
             Time = now,
         };
         if (!Add(marker))
@@ -529,7 +529,7 @@ internal static class DestructionAttribution
                 var zdo = ZDOMan.instance.GetZDO(uid);
                 // Retired pieces and pieces outside the plan are not recorded.
                 if (zdo != null && Reconciler.PlannedPiece(zdo) &&
-                    !zdo.GetBool("MerchantSignposts.retired"))
+                    !zdo.GetBool(SignpostBuilder.RetiredKey))
                 {
                     changed |= DestroyedStore.Record(zdo, znet.GetTimeSeconds());
                 }

@@ -130,7 +130,7 @@ internal static class PieceIndex
                     AddController(zdo);
                 // Only signposts carrying a non-empty location string become tracked pieces.
                 if (unknown.Contains(hashGroup.Key)
-                    && zdo.GetString("MerchantSignposts.location", "").Length > 0) Pieces.Add(zdo.m_uid);
+                    && zdo.GetString(SignpostBuilder.LocationKey, "").Length > 0) Pieces.Add(zdo.m_uid);
             }
         }
         // Hashes are marked walked after the sweep so later calls sweep only new prefabs.

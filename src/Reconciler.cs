@@ -157,7 +157,7 @@ namespace MerchantSignposts
             HashSet<string> polePrefabs = Merchants.PolePrefabs();
             foreach (ZDO board in signs)
             {
-                string pole = board.GetString("MerchantSignposts.pole");
+                string pole = board.GetString(SignpostBuilder.PoleKey);
                 if (pole.Length > 0) polePrefabs.Add(pole);
             }
             var poles = PieceIndex.Find(polePrefabs);
@@ -170,7 +170,7 @@ namespace MerchantSignposts
             // A pole only finds its boards here if it stores exactly the same origin value.
             var byOrigin = new Dictionary<Vector3, List<ZDO>>();
             foreach (ZDO board in signs)
-                if (PlannedPiece(board) && board.GetVec3("MerchantSignposts.origin", out Vector3 origin))
+                if (PlannedPiece(board) && board.GetVec3(SignpostBuilder.OriginKey, out Vector3 origin))
                 {
                     List<ZDO> at;
                     if (!byOrigin.TryGetValue(origin, out at)) byOrigin[origin] = at = new List<ZDO>();
@@ -185,22 +185,22 @@ namespace MerchantSignposts
             var reserved = new HashSet<ZDOID>();
             foreach (ZDO pole in poles)
             {
-                if (!PlannedPiece(pole) || !pole.GetVec3("MerchantSignposts.origin", out Vector3 origin)
+                if (!PlannedPiece(pole) || !pole.GetVec3(SignpostBuilder.OriginKey, out Vector3 origin)
                     || !byOrigin.TryGetValue(origin, out List<ZDO> companions)) continue;
                 foreach (ZDO board in companions)
                 {
-                    if (pole.GetString("MerchantSignposts.location") != board.GetString("MerchantSignposts.location")
-                        || !Near(pole.GetVec3("MerchantSignposts.target", Vector3.zero),
-                            board.GetVec3("MerchantSignposts.target", Vector3.zero))) continue;
-                    if (board.GetBool("MerchantSignposts.seen")) Commitment.Mark(pole, "MerchantSignposts.seen");
-                    if (pole.GetBool("MerchantSignposts.seen")) Commitment.Mark(board, "MerchantSignposts.seen");
+                    if (pole.GetString(SignpostBuilder.LocationKey) != board.GetString(SignpostBuilder.LocationKey)
+                        || !Near(pole.GetVec3(SignpostBuilder.TargetKey, Vector3.zero),
+                            board.GetVec3(SignpostBuilder.TargetKey, Vector3.zero))) continue;
+                    if (board.GetBool(SignpostBuilder.SeenKey)) Commitment.Mark(pole, SignpostBuilder.SeenKey);
+                    if (pole.GetBool(SignpostBuilder.SeenKey)) Commitment.Mark(board, SignpostBuilder.SeenKey);
 
-                    if (board.GetBool("MerchantSignposts.retired") || pole.GetBool("MerchantSignposts.retired"))
+                    if (board.GetBool(SignpostBuilder.RetiredKey) || pole.GetBool(SignpostBuilder.RetiredKey))
                     {
                         // Only the still-active half goes into reserved. The main loop retires it
                         // before any other rule can keep or destroy it.
-                        if (!pole.GetBool("MerchantSignposts.retired")) reserved.Add(pole.m_uid);
-                        if (!board.GetBool("MerchantSignposts.retired")) reserved.Add(board.m_uid);
+                        if (!pole.GetBool(SignpostBuilder.RetiredKey)) reserved.Add(pole.m_uid);
+                        if (!board.GetBool(SignpostBuilder.RetiredKey)) reserved.Add(board.m_uid);
                     }
                 }
             }
@@ -247,7 +247,7 @@ namespace MerchantSignposts
 
             foreach (ZDO zdo in Combine(poles, signs))
             {
-                string location = zdo.GetString("MerchantSignposts.location");
+                string location = zdo.GetString(SignpostBuilder.LocationKey);
                 // Pieces without a location are not managed and are never counted.
                 if (location.Length == 0) continue;
                 // Each ZDO is counted once even if it appears in both lists.
@@ -265,7 +265,7 @@ namespace MerchantSignposts
                     continue;
                 }
                 // A retired leftover is already as good as it will ever be; never touch it.
-                if (PlannedPiece(zdo) && zdo.GetBool("MerchantSignposts.retired"))
+                if (PlannedPiece(zdo) && zdo.GetBool(SignpostBuilder.RetiredKey))
                 {
                     retiredPieces.Add(zdo);
                     continue;
@@ -278,8 +278,8 @@ namespace MerchantSignposts
                     Vector3 origin;
                     List<Vector3> rebuilt;
                     // Manual placements and seen or still-planned signposts stay beside a live camp.
-                    if (zdo.GetBool("MerchantSignposts.manual") || !zdo.GetVec3("MerchantSignposts.origin", out origin)
-                        || zdo.GetBool("MerchantSignposts.seen")
+                    if (zdo.GetBool(SignpostBuilder.ManualKey) || !zdo.GetVec3(SignpostBuilder.OriginKey, out origin)
+                        || zdo.GetBool(SignpostBuilder.SeenKey)
                         || byIdentity.TryGetValue(location, out rebuilt)
                             && rebuilt.Exists(p => Near(p, origin))
                         || BelongsToResolved(zdo, origin, resolved)) continue;
@@ -287,7 +287,7 @@ namespace MerchantSignposts
 
                 // This is reached when the camp is gone or the spot was dropped. A manual piece
                 // here is destroyed, because PlannedPiece rejects manual pieces.
-                if (PlannedPiece(zdo) && zdo.GetBool("MerchantSignposts.seen"))
+                if (PlannedPiece(zdo) && zdo.GetBool(SignpostBuilder.SeenKey))
                 {
                     Retire(zdo, location, signZdoIds.Contains(zdo.m_uid));
                     count.Retired++;
@@ -361,7 +361,7 @@ namespace MerchantSignposts
                 if (text) board.Set(ZDOVars.s_text, expected);
                 if (author) board.Set(ZDOVars.s_author, "");
                 if (display) board.Set(ZDOVars.s_authorDisplayName, "");
-                counts[board.GetString("MerchantSignposts.location")].Repaired++;
+                counts[board.GetString(SignpostBuilder.LocationKey)].Repaired++;
             }
         }
 
@@ -409,15 +409,15 @@ namespace MerchantSignposts
                         continue;
                     }
 
-                    bool found = pole?.GetBool("MerchantSignposts.seen") == true
-                                 || board?.GetBool("MerchantSignposts.seen") == true
+                    bool found = pole?.GetBool(SignpostBuilder.SeenKey) == true
+                                 || board?.GetBool(SignpostBuilder.SeenKey) == true
                                  || decision?.Found == true;
                     bool stale = false;
                     if (pole != null)
                     {
                         // A pole matched only by its position, with no origin and no board, is
                         // left as it stands.
-                        if (board == null && !pole.GetVec3("MerchantSignposts.origin", out _)) continue;
+                        if (board == null && !pole.GetVec3(SignpostBuilder.OriginKey, out _)) continue;
                         if (board != null)
                         {
                             // Label stamps are deterministic, so every instance of a location agrees on one.
@@ -427,8 +427,8 @@ namespace MerchantSignposts
                             // The pair is current only if both the stamp and the pointing
                             // direction match on both halves. Anything else rebuilds the pair and
                             // counts it as Rebuilt.
-                            if (pole.GetString("MerchantSignposts.stamp") == stamp
-                                && board.GetString("MerchantSignposts.stamp") == stamp
+                            if (pole.GetString(SignpostBuilder.StampKey) == stamp
+                                && board.GetString(SignpostBuilder.StampKey) == stamp
                                 && PointsAt(pole, point.PointingTarget) && PointsAt(board, point.PointingTarget))
                             {
                                 BackfillIdentity(pole, identity, point.OriginalPosition);
@@ -457,8 +457,8 @@ namespace MerchantSignposts
                         ZDO newBoard = built.Sign.GetComponent<ZNetView>().GetZDO();
                         if (found)
                         {
-                            Commitment.Mark(newPole, "MerchantSignposts.seen");
-                            Commitment.Mark(newBoard, "MerchantSignposts.seen");
+                            Commitment.Mark(newPole, SignpostBuilder.SeenKey);
+                            Commitment.Mark(newBoard, SignpostBuilder.SeenKey);
                         }
                         if (legacyPole != null)
                         {
@@ -519,21 +519,21 @@ namespace MerchantSignposts
         /// </summary>
         internal static bool PlannedPiece(ZDO zdo)
         {
-            return zdo.GetString("MerchantSignposts.location").Length > 0
-                   && !zdo.GetBool("MerchantSignposts.manual")
-                   && zdo.GetVec3("MerchantSignposts.origin", out Vector3 _);
+            return zdo.GetString(SignpostBuilder.LocationKey).Length > 0
+                   && !zdo.GetBool(SignpostBuilder.ManualKey)
+                   && zdo.GetVec3(SignpostBuilder.OriginKey, out Vector3 _);
         }
 
         private static bool PointsAt(ZDO zdo, Vector3 target)
         {
-            return zdo.GetVec3("MerchantSignposts.pointingTarget", out Vector3 at) && Near(at, target);
+            return zdo.GetVec3(SignpostBuilder.PointingTargetKey, out Vector3 at) && Near(at, target);
         }
 
         private static void Retire(ZDO zdo, string location, bool board)
         {
             // Ownership is taken before writing so the new values are this server's.
             zdo.SetOwner(ZDOMan.GetSessionID());
-            zdo.Set("MerchantSignposts.retired", true);
+            zdo.Set(SignpostBuilder.RetiredKey, true);
             if (board)
             {
                 string label = Merchants.TryLabel(location, out string name) ? name : location;
@@ -543,8 +543,8 @@ namespace MerchantSignposts
 
         private static bool CampExists(SignpostPlan plan, ZDO zdo)
         {
-            return CampExists(plan, zdo.GetString("MerchantSignposts.location"),
-                zdo.GetVec3("MerchantSignposts.target", Vector3.zero));
+            return CampExists(plan, zdo.GetString(SignpostBuilder.LocationKey),
+                zdo.GetVec3(SignpostBuilder.TargetKey, Vector3.zero));
         }
 
         internal static bool CampExists(SignpostPlan plan, string prefab, Vector3 target)
@@ -563,10 +563,10 @@ namespace MerchantSignposts
             {
                 Vector3 origin;
                 // TryLabel makes revival require the location to still be in the merchant table.
-                if (!PlannedPiece(zdo) || !zdo.GetBool("MerchantSignposts.retired") || revived.Contains(zdo)
+                if (!PlannedPiece(zdo) || !zdo.GetBool(SignpostBuilder.RetiredKey) || revived.Contains(zdo)
                     || !CampExists(plan, zdo)
-                    || !Merchants.TryLabel(zdo.GetString("MerchantSignposts.location"), out string _)
-                    || !zdo.GetVec3("MerchantSignposts.origin", out origin)) continue;
+                    || !Merchants.TryLabel(zdo.GetString(SignpostBuilder.LocationKey), out string _)
+                    || !zdo.GetVec3(SignpostBuilder.OriginKey, out origin)) continue;
                 bool isBoard = boardIds.Contains(zdo.m_uid);
                 List<ZDO> partners;
                 List<ZDO> boardsHere;
@@ -582,7 +582,7 @@ namespace MerchantSignposts
                 // identity is still in the plan.
                 if (!isBoard && partners.Count == 0)
                 {
-                    string identity = zdo.GetString("MerchantSignposts.identity");
+                    string identity = zdo.GetString(SignpostBuilder.IdentityKey);
                     if (identity.Length == 0
                         || !plan.All.Exists(point => SignpostPlan.Identity(point) == identity)) continue;
                 }
@@ -593,9 +593,9 @@ namespace MerchantSignposts
 
             foreach (ZDO zdo in revived)
             {
-                string location = zdo.GetString("MerchantSignposts.location");
+                string location = zdo.GetString(SignpostBuilder.LocationKey);
                 zdo.SetOwner(ZDOMan.GetSessionID());
-                zdo.Set("MerchantSignposts.retired", false);
+                zdo.Set(SignpostBuilder.RetiredKey, false);
                 if (boardIds.Contains(zdo.m_uid) && Merchants.TryLabel(location, out string label))
                     zdo.Set(ZDOVars.s_text, Merchants.SignText(location, label));
                 // The store record is found through LegacyIdentity, so revival also clears the
@@ -619,33 +619,33 @@ namespace MerchantSignposts
 
         private static bool Matches(ZDO zdo, SignpostPlan.Planned point, string pointIdentity, bool pole)
         {
-            string identity = zdo.GetString("MerchantSignposts.identity");
+            string identity = zdo.GetString(SignpostBuilder.IdentityKey);
             // A piece with an identity matches only that identity. Pieces without one fall back to
             // location, target and position.
             if (identity.Length > 0 && identity != pointIdentity) return false;
-            if (zdo.GetString("MerchantSignposts.location") != point.LocationPrefab
-                || !Near(zdo.GetVec3("MerchantSignposts.target", Vector3.zero), point.Target))
+            if (zdo.GetString(SignpostBuilder.LocationKey) != point.LocationPrefab
+                || !Near(zdo.GetVec3(SignpostBuilder.TargetKey, Vector3.zero), point.Target))
                 return false;
-            if (zdo.GetVec3("MerchantSignposts.origin", out Vector3 origin)) return Near(origin, point.Position);
+            if (zdo.GetVec3(SignpostBuilder.OriginKey, out Vector3 origin)) return Near(origin, point.Position);
             // Only poles without an origin may match by their actual position.
             return pole && Near(zdo.GetPosition(), point.Position);
         }
 
         private static bool SameIdentity(ZDO zdo, string pointIdentity)
         {
-            string identity = zdo.GetString("MerchantSignposts.identity");
+            string identity = zdo.GetString(SignpostBuilder.IdentityKey);
             return identity.Length > 0 && identity == pointIdentity;
         }
 
         private static void BackfillIdentity(ZDO zdo, string identity, Vector3 anchor)
         {
             zdo.SetOwner(ZDOMan.GetSessionID());
-            if (zdo.GetString("MerchantSignposts.identity") != identity)
-                zdo.Set("MerchantSignposts.identity", identity);
+            if (zdo.GetString(SignpostBuilder.IdentityKey) != identity)
+                zdo.Set(SignpostBuilder.IdentityKey, identity);
             // An existing clearance anchor is never overwritten. The identity is written only when
             // it differs.
-            if (!zdo.GetVec3("MerchantSignposts.clearanceAnchor", out Vector3 _))
-                zdo.Set("MerchantSignposts.clearanceAnchor", anchor);
+            if (!zdo.GetVec3(SignpostBuilder.AnchorKey, out Vector3 _))
+                zdo.Set(SignpostBuilder.AnchorKey, anchor);
         }
 
         // Pieces placed before identities existed are adopted by the decision they match.
@@ -654,7 +654,7 @@ namespace MerchantSignposts
             var claimed = new HashSet<string>(System.StringComparer.Ordinal);
             foreach (ZDO zdo in Combine(poles, signs))
             {
-                string identity = zdo.GetString("MerchantSignposts.identity");
+                string identity = zdo.GetString(SignpostBuilder.IdentityKey);
                 if (identity.Length > 0) claimed.Add(identity);
             }
             foreach (PlacementDecision decision in resolved.Decisions.Values)
@@ -665,10 +665,10 @@ namespace MerchantSignposts
                 foreach (ZDO zdo in Combine(poles, signs))
                 {
                     Vector3 anchor;
-                    if (!PlannedPiece(zdo) || zdo.GetString("MerchantSignposts.identity").Length > 0
-                        || zdo.GetString("MerchantSignposts.location") != decision.LocationPrefab
-                        || !Near(zdo.GetVec3("MerchantSignposts.target", Vector3.zero), decision.Target)
-                        || !zdo.GetVec3("MerchantSignposts.origin", out anchor)
+                    if (!PlannedPiece(zdo) || zdo.GetString(SignpostBuilder.IdentityKey).Length > 0
+                        || zdo.GetString(SignpostBuilder.LocationKey) != decision.LocationPrefab
+                        || !Near(zdo.GetVec3(SignpostBuilder.TargetKey, Vector3.zero), decision.Target)
+                        || !zdo.GetVec3(SignpostBuilder.OriginKey, out anchor)
                         || !Near(anchor, decision.Anchor)) continue;
                     BackfillIdentity(zdo, decision.Identity, decision.Anchor);
                 }
@@ -677,12 +677,12 @@ namespace MerchantSignposts
 
         private static bool BelongsToResolved(ZDO zdo, Vector3 origin, ResolvedSignpostPlan resolved)
         {
-            string identity = zdo.GetString("MerchantSignposts.identity");
+            string identity = zdo.GetString(SignpostBuilder.IdentityKey);
             // A known identity decides on its own. Only Omitted counts as not belonging.
             if (identity.Length > 0 && resolved.Decisions.TryGetValue(identity, out PlacementDecision decision))
                 return decision.Outcome != ResolvedOutcome.Omitted;
-            string location = zdo.GetString("MerchantSignposts.location");
-            Vector3 target = zdo.GetVec3("MerchantSignposts.target", Vector3.zero);
+            string location = zdo.GetString(SignpostBuilder.LocationKey);
+            Vector3 target = zdo.GetVec3(SignpostBuilder.TargetKey, Vector3.zero);
             // Without an identity, the piece belongs if its origin is near either the anchor or
             // the chosen position of a matching decision.
             foreach (PlacementDecision candidate in resolved.Decisions.Values)
@@ -705,8 +705,8 @@ namespace MerchantSignposts
             var migratablePoles = new List<ZDO>(poles);
             foreach (ZDO zdo in retired)
                 if (!boardIds.Contains(zdo.m_uid) && !migratablePoles.Contains(zdo)) migratablePoles.Add(zdo);
-            boards.RemoveAll(board => !PlannedPiece(board) || !(board.GetBool("MerchantSignposts.seen")
-                                                                || board.GetBool("MerchantSignposts.retired")));
+            boards.RemoveAll(board => !PlannedPiece(board) || !(board.GetBool(SignpostBuilder.SeenKey)
+                                                                || board.GetBool(SignpostBuilder.RetiredKey)));
             // Deterministic pairing, not arrival order.
             boards.Sort((left, right) => string.CompareOrdinal(
                 LegacyIdentity(left), LegacyIdentity(right)));
@@ -714,23 +714,23 @@ namespace MerchantSignposts
             var reserved = new List<Vector3>(resolved.Reserved);
             foreach (ZDO board in boards)
             {
-                if (!board.GetVec3("MerchantSignposts.origin", out Vector3 origin)) continue;
+                if (!board.GetVec3(SignpostBuilder.OriginKey, out Vector3 origin)) continue;
                 // Resolved siblings are handled by the placement pass.
-                string identity = board.GetString("MerchantSignposts.identity");
+                string identity = board.GetString(SignpostBuilder.IdentityKey);
                 // SaveLegacy writes into resolved.Decisions. A later board with the same identity
                 // is therefore skipped here within the same sweep.
                 if (identity.Length > 0 && resolved.Decisions.ContainsKey(identity)) continue;
                 if (identity.Length == 0) identity = LegacyIdentity(board);
                 identities.Add(identity);
-                string location = board.GetString("MerchantSignposts.location");
-                Vector3 target = board.GetVec3("MerchantSignposts.target", Vector3.zero);
-                Vector3 pointed = board.GetVec3("MerchantSignposts.pointingTarget", target);
-                Vector3 anchor = board.GetVec3("MerchantSignposts.clearanceAnchor", origin);
+                string location = board.GetString(SignpostBuilder.LocationKey);
+                Vector3 target = board.GetVec3(SignpostBuilder.TargetKey, Vector3.zero);
+                Vector3 pointed = board.GetVec3(SignpostBuilder.PointingTargetKey, target);
+                Vector3 anchor = board.GetVec3(SignpostBuilder.AnchorKey, origin);
                 ZDO pole = migratablePoles.Find(candidate => Pair(candidate, board, origin));
                 if (pole == null) continue;
-                bool found = board.GetBool("MerchantSignposts.seen") || pole.GetBool("MerchantSignposts.seen");
-                bool seenRetired = board.GetBool("MerchantSignposts.retired")
-                                   || pole.GetBool("MerchantSignposts.retired");
+                bool found = board.GetBool(SignpostBuilder.SeenKey) || pole.GetBool(SignpostBuilder.SeenKey);
+                bool seenRetired = board.GetBool(SignpostBuilder.RetiredKey)
+                                   || pole.GetBool(SignpostBuilder.RetiredKey);
                 if (!counts.TryGetValue(location, out Counts count))
                     counts[location] = count = new Counts();
                 Bounds ownEnvelope;
@@ -818,13 +818,13 @@ namespace MerchantSignposts
                     ZDO newBoard = rebuilt.Sign.GetComponent<ZNetView>().GetZDO();
                     if (found)
                     {
-                        Commitment.Mark(newPole, "MerchantSignposts.seen");
-                        Commitment.Mark(newBoard, "MerchantSignposts.seen");
+                        Commitment.Mark(newPole, SignpostBuilder.SeenKey);
+                        Commitment.Mark(newBoard, SignpostBuilder.SeenKey);
                     }
                     if (seenRetired)
                     {
-                        newPole.Set("MerchantSignposts.retired", true);
-                        newBoard.Set("MerchantSignposts.retired", true);
+                        newPole.Set(SignpostBuilder.RetiredKey, true);
+                        newBoard.Set(SignpostBuilder.RetiredKey, true);
                     }
                     // The old pair is destroyed only after the new one exists, so a failed rebuild
                     // never leaves the spot empty.
@@ -853,11 +853,11 @@ namespace MerchantSignposts
         private static bool Pair(ZDO post, ZDO board, Vector3 origin)
         {
             Vector3 actual;
-            return PlannedPiece(post) && post.GetVec3("MerchantSignposts.origin", out actual)
+            return PlannedPiece(post) && post.GetVec3(SignpostBuilder.OriginKey, out actual)
                 && Near(actual, origin)
-                && post.GetString("MerchantSignposts.location") == board.GetString("MerchantSignposts.location")
-                && Near(post.GetVec3("MerchantSignposts.target", Vector3.zero),
-                        board.GetVec3("MerchantSignposts.target", Vector3.zero));
+                && post.GetString(SignpostBuilder.LocationKey) == board.GetString(SignpostBuilder.LocationKey)
+                && Near(post.GetVec3(SignpostBuilder.TargetKey, Vector3.zero),
+                        board.GetVec3(SignpostBuilder.TargetKey, Vector3.zero));
         }
 
         private static string LegacyIdentity(ZDO board)
@@ -865,11 +865,11 @@ namespace MerchantSignposts
             // A stored identity wins. Otherwise the key uses only the x and z of target and
             // origin, so height changes do not alter it. Invariant formatting keeps the key the
             // same under any culture.
-            string durable = board.GetString("MerchantSignposts.identity");
+            string durable = board.GetString(SignpostBuilder.IdentityKey);
             if (durable.Length > 0) return durable;
-            string location = board.GetString("MerchantSignposts.location");
-            Vector3 target = board.GetVec3("MerchantSignposts.target", Vector3.zero);
-            Vector3 anchor = board.GetVec3("MerchantSignposts.origin", board.GetPosition());
+            string location = board.GetString(SignpostBuilder.LocationKey);
+            Vector3 target = board.GetVec3(SignpostBuilder.TargetKey, Vector3.zero);
+            Vector3 anchor = board.GetVec3(SignpostBuilder.OriginKey, board.GetPosition());
             return "legacy:" + location + ":"
                    + InvariantNumbers.Format(target.x) + "," + InvariantNumbers.Format(target.z) + ":"
                    + InvariantNumbers.Format(anchor.x) + "," + InvariantNumbers.Format(anchor.z);

@@ -97,7 +97,7 @@ namespace MerchantSignposts
             var unidentified = new List<ZDO>();
             foreach (var zdo in boards)
             {
-                string value = zdo.GetString("MerchantSignposts.identity", "");
+                string value = zdo.GetString(SignpostBuilder.IdentityKey, "");
                 if (value.Length == 0) unidentified.Add(zdo);
                 else if (!lookup.ContainsKey(value)) lookup.Add(value, zdo);
             }
@@ -110,13 +110,13 @@ namespace MerchantSignposts
                 var board = FindBoard(lookup, unidentified, point, id);
                 bool standing = board != null;
                 bool seen = board != null &&
-                    board.GetBool("MerchantSignposts.seen", false);
+                    board.GetBool(SignpostBuilder.SeenKey, false);
                 bool retired = board != null &&
-                    board.GetBool("MerchantSignposts.retired", false);
-                if (board != null && board.GetVec3("MerchantSignposts.origin", out var origin))
+                    board.GetBool(SignpostBuilder.RetiredKey, false);
+                if (board != null && board.GetVec3(SignpostBuilder.OriginKey, out var origin))
                     announcement = origin;
                 if (board != null &&
-                    board.GetVec3("MerchantSignposts.clearanceAnchor", out var anchor))
+                    board.GetVec3(SignpostBuilder.AnchorKey, out var anchor))
                     proposal = anchor;
                 // This is taken before a stored record can replace the anchor, so it reflects the
                 // board's clearance anchor or the planned position.
@@ -325,11 +325,11 @@ namespace MerchantSignposts
         {
             if (byIdentity.TryGetValue(identity, out var board)) return board;
             return unidentified.Find(zdo =>
-                zdo.GetString("MerchantSignposts.location", "") == point.LocationPrefab &&
+                zdo.GetString(SignpostBuilder.LocationKey, "") == point.LocationPrefab &&
                 SignpostPlan.DistanceSquared(
-                    zdo.GetVec3("MerchantSignposts.target", Vector3.zero),
+                    zdo.GetVec3(SignpostBuilder.TargetKey, Vector3.zero),
                     point.Target) < 1.0 &&
-                zdo.GetVec3("MerchantSignposts.origin", out var origin) &&
+                zdo.GetVec3(SignpostBuilder.OriginKey, out var origin) &&
                 SignpostPlan.DistanceSquared(origin, point.Position) < 1.0);
         }
 

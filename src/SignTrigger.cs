@@ -40,7 +40,7 @@ internal static class SignTrigger
             foreach (var sign in Buffer)
             {
                 // Signs placed by the mod itself are not triggers.
-                if (sign.GetString("MerchantSignposts.location", "").Length > 0) continue;
+                if (sign.GetString(SignpostBuilder.LocationKey, "").Length > 0) continue;
                 var text = sign.GetString(ZDOVars.s_text, "");
                 if (string.IsNullOrEmpty(text)) continue;
                 // Replies begin with a letter and the prefix must begin with a symbol, so a reply
