@@ -16,7 +16,7 @@ namespace MerchantSignposts
         /// </summary>
         public const string PluginGuid    = "com.valheim.merchantsignposts";
         public const string PluginName    = "MerchantSignposts";
-        public const string PluginVersion = "0.2.0";
+        public const string PluginVersion = ModBuildVersion.Value;
 
         /// <summary>
         /// This stays null until Awake runs.
@@ -159,7 +159,7 @@ namespace MerchantSignposts
             // same bounds.
             Spokes = Config.Bind("Placement", "Spokes", 6,
                 new ConfigDescription("Trails per merchant candidate.",
-                    new AcceptableValueRange<int>(1, 64)));
+                    new AcceptableValueRange<int>(1, SignpostPlan.MaxSpokes)));
             OuterRadius = Config.Bind("Placement", "OuterRadius", 600f,
                 "Outer trail radius in metres. Restart to apply placement settings.");
             InnerRadius = Config.Bind("Placement", "InnerRadius", 150f,
@@ -192,12 +192,12 @@ namespace MerchantSignposts
                 "Per-merchant minimum elevation above sea level as 'locationPrefab=metres' pairs, " +
                 "overriding WaterMargin. Swamp terrain lies within about two metres of the water " +
                 "line, so the Bog Witch needs a small margin or no trail point survives. Restart to apply.");
-            // The 64 in this text must match the upper bound of the Spokes range above, so the two
-            // stay in step if that limit changes.
+            // The spokes bound in this text is SignpostPlan.MaxSpokes, the upper bound of the Spokes
+            // range above.
             Trails = Config.Bind("Placement", "Trails", "BogWitch_Camp=spokes:12;step:50",
                 "Per-merchant trail density as 'locationPrefab=field:value;field:value' pairs, where " +
                 (
-                $"the fields are spokes (1-{64}), outer, inner and step and override Spokes, " +
+                $"the fields are spokes (1-{SignpostPlan.MaxSpokes}), outer, inner and step and override Spokes, " +
                 "OuterRadius, InnerRadius and Step for that merchant. Most swamp candidates " +
                 "are under water, so the Bog Witch gets five times the candidates to end up with " +
                 "a comparable number of signs. Restart to apply."));

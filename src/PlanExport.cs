@@ -108,7 +108,7 @@ namespace MerchantSignposts
                 // throw on the duplicate key.
                 foreach (var rejected in plan.Rejections) { var candidate = Candidate(rejected.Candidate); candidate.Add("reason", rejected.Reason); candidate["submerged"] = rejected.Submerged; rejections.Add(candidate); }
                 var settings = Settings();
-                var root = Object("schemaVersion", 1, "world", Object("name", world.m_name, "seed", world.m_seed, "seedName", world.m_seedName, "waterLevel", zoneSystem.m_waterLevel), "pluginVersion", "0.2.0", "settings", settings, "instances", instances, "planned", planned, "rejected", rejections);
+                var root = Object("schemaVersion", 1, "world", Object("name", world.m_name, "seed", world.m_seed, "seedName", world.m_seedName, "waterLevel", zoneSystem.m_waterLevel), "pluginVersion", ModBuildVersion.Value, "settings", settings, "instances", instances, "planned", planned, "rejected", rejections);
                 var planElapsed = sw.ElapsedMilliseconds;
                 Directory.CreateDirectory(_directory);
                 var path = Path.Combine(_directory, world.m_name + ".signposts.json");

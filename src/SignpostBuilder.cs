@@ -117,7 +117,7 @@ internal static class SignpostBuilder
     internal static string Stamp(string poleName, string text)
     {
         return string.Join("|",
-            "0.2.0", poleName, MerchantSignpostsPlugin.SignPrefab.Value,
+            ModBuildVersion.Value, poleName, MerchantSignpostsPlugin.SignPrefab.Value,
             InvariantNumbers.Format(MerchantSignpostsPlugin.PoleEmbedDepth.Value),
             InvariantNumbers.Format(MerchantSignpostsPlugin.SignInnerEndOffset.Value),
             InvariantNumbers.Format(MerchantSignpostsPlugin.SignDropBelowPoleTop.Value),
