@@ -45,7 +45,7 @@ internal static class Merchants
     /// merchant list and placement tables from current settings.
     /// </summary>
     internal static void Reset() { _settings = NewSettings(); _merchants = null; PlacementTables.Clear(); ParserWarnings.Clear(); }
-    private static IEnumerable<string> Names() { if (_merchants != null) foreach (var menu in _merchants) yield return menu.LocationPrefab; }
+    private static IEnumerable<string> Names() { if (_merchants != null) foreach (var entry in _merchants) yield return entry.LocationPrefab; }
 
     internal static void Refresh()
     {
@@ -108,8 +108,8 @@ internal static class Merchants
     {
         label = null;
         // Exact ordinal compare, unlike Lookup; table names already carry the game's spelling.
-        foreach (var m in Parse(MerchantSignpostsPlugin.MerchantTable.Value))
-            if (m.LocationPrefab == locationPrefab) label = m.Label;
+        foreach (var entry in Parse(MerchantSignpostsPlugin.MerchantTable.Value))
+            if (entry.LocationPrefab == locationPrefab) label = entry.Label;
         return label != null;
     }
 
@@ -135,9 +135,9 @@ internal static class Merchants
     internal static bool TryFind(string nameOrLabel, out Merchant merchant)
     {
         // First match in table order wins, checking prefab and label alike.
-        foreach (var menu in Parse(MerchantSignpostsPlugin.MerchantTable.Value))
-            if (string.Equals(menu.LocationPrefab, nameOrLabel, StringComparison.OrdinalIgnoreCase) || string.Equals(menu.Label, nameOrLabel, StringComparison.OrdinalIgnoreCase))
-            { merchant = menu; return true; }
+        foreach (var entry in Parse(MerchantSignpostsPlugin.MerchantTable.Value))
+            if (string.Equals(entry.LocationPrefab, nameOrLabel, StringComparison.OrdinalIgnoreCase) || string.Equals(entry.Label, nameOrLabel, StringComparison.OrdinalIgnoreCase))
+            { merchant = entry; return true; }
         merchant = default(Merchant); return false;
     }
 
@@ -210,10 +210,10 @@ internal sealed class MerchantSettings
             // valid duplicates are ignored; in last-wins mode an invalid later entry leaves the
             // earlier value.
             if (colors && !ValidColor(value)) { Warn(raw, table, "ignoring invalid " + table + " colour '" + value + "' for '" + name + "'; using vanilla colour"); if (firstWins && !duplicate) index.Add(name, -1); continue; }
-            var item2 = new KeyValuePair<string, string>(name, value);
+            var entry = new KeyValuePair<string, string>(name, value);
             // A replaced entry keeps the position of its first occurrence.
-            if (duplicate && at >= 0) result[at] = item2;
-            else { index[name] = result.Count; result.Add(item2); }
+            if (duplicate && at >= 0) result[at] = entry;
+            else { index[name] = result.Count; result.Add(entry); }
         }
         // Entries accumulate per distinct key until the settings object is replaced or reset.
         _cache.Add(key, result);
@@ -255,8 +255,8 @@ internal sealed class MerchantSettings
         {
             // Counts digits after '#': "#fff", "#ffff", "#ffffff" and "#ffffffff" pass, "#ff"
             // fails.
-            var n = value.Length - 1;
-            if (n != 3 && n != 4 && n != 6 && n != 8) return false;
+            var digits = value.Length - 1;
+            if (digits != 3 && digits != 4 && digits != 6 && digits != 8) return false;
             for (var i = 1; i < value.Length; i++)
             {
                 var c = value[i];

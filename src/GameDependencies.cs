@@ -34,8 +34,8 @@ internal sealed class GameDependencies
             var types = Check(misses);
             if (extraNames != null)
             {   // mod-own reflection checked before anything is patched, so a miss leaves zero patches applied
-                foreach (var en in extraNames)
-                    Resolve(en.holder, en.name, null, misses);
+                foreach (var extra in extraNames)
+                    Resolve(extra.holder, extra.name, null, misses);
             }
             // Several patches aimed at the same missing method each add the same entry, hence
             // Distinct.
@@ -102,12 +102,12 @@ internal sealed class GameDependencies
                 if (sources.Count(a => a.methodName != null) > 1) { misses.Add(type.Name + "." + patch.Name + " (multiple targets unsupported)"); continue; }
                 // Method-level attributes override class-level ones, e.g. the class giving the
                 // declaring type and the method giving the name.
-                var m = HarmonyMethodExtensions.Merge(merged, HarmonyMethod.Merge(sources));
+                var target = HarmonyMethodExtensions.Merge(merged, HarmonyMethod.Merge(sources));
                 // Only ordinary methods are resolved here; getters, setters, constructors and
                 // targets lacking a type or name are reported.
-                if ((m.methodType != null && m.methodType != MethodType.Normal) || m.declaringType == null || m.methodName == null)
+                if ((target.methodType != null && target.methodType != MethodType.Normal) || target.declaringType == null || target.methodName == null)
                 { misses.Add(type.Name + "." + patch.Name + " (unsupported target)"); continue; }
-                var original = Resolve(m.declaringType, m.methodName, m.argumentTypes, misses);
+                var original = Resolve(target.declaringType, target.methodName, target.argumentTypes, misses);
                 if (original != null) CheckBindings(original, patch, misses);
             }
         }
@@ -154,7 +154,7 @@ internal sealed class GameDependencies
             else bound = parameters.FirstOrDefault(p => p.Name == name)?.ParameterType; // "value" or any other original parameter name
             var value = parameter.ParameterType;
             var byRef = value.IsByRef;
-            if (value.IsByRef) value = value.GetElementType();
+            if (byRef) value = value.GetElementType();
             // A ref parameter on the original is compared by its element type.
             if (bound != null && bound.IsByRef) bound = bound.GetElementType();
             // by reference: exact type only; by value: assignable from the original's type.

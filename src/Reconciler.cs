@@ -129,7 +129,7 @@ namespace MerchantSignposts
         /// destruction.
         /// </summary>
         [HarmonyPrefix, HarmonyPatch(typeof(ZDOMan), "HandleDestroyedZDO")]
-        private static void AfterDestroyZDO(ZDOID uid)
+        private static void BeforeHandleDestroyedZDO(ZDOID uid)
         {
             _obstacles?.Remove(uid);
             PieceIndex.Remove(uid);
@@ -233,12 +233,12 @@ namespace MerchantSignposts
             DestroyedStore.Prepare(resolved.Controllers, plan,
                 out int restored, out int pruned);
 
-            var byIdentity = new Dictionary<string, List<Vector3>>();
+            var byLocation = new Dictionary<string, List<Vector3>>();
             foreach (SignpostPlan.Planned point in resolved.All)
             {
                 List<Vector3> at;
-                if (!byIdentity.TryGetValue(point.LocationPrefab, out at))
-                    byIdentity[point.LocationPrefab] = at = new List<Vector3>();
+                if (!byLocation.TryGetValue(point.LocationPrefab, out at))
+                    byLocation[point.LocationPrefab] = at = new List<Vector3>();
                 at.Add(point.Position);
             }
             var removed = new HashSet<ZDOID>();
@@ -280,7 +280,7 @@ namespace MerchantSignposts
                     // Manual placements and seen or still-planned signposts stay beside a live camp.
                     if (zdo.GetBool(SignpostBuilder.ManualKey) || !zdo.GetVec3(SignpostBuilder.OriginKey, out origin)
                         || zdo.GetBool(SignpostBuilder.SeenKey)
-                        || byIdentity.TryGetValue(location, out rebuilt)
+                        || byLocation.TryGetValue(location, out rebuilt)
                             && rebuilt.Exists(p => Near(p, origin))
                         || BelongsToResolved(zdo, origin, resolved)) continue;
                 }
@@ -497,10 +497,10 @@ namespace MerchantSignposts
                         + point.LocationPrefab + ": " + ex.GetType().Name
                         + (first ? "\n" + ex.StackTrace : ""));
                     if (failedResult is SignpostBuilder.Result partial)
-                        foreach (GameObject io in new[] { partial.Pole, partial.Sign })
+                        foreach (GameObject piece in new[] { partial.Pole, partial.Sign })
                         {
-                            if (io == null) continue;
-                            ZDO failed = io.GetComponent<ZNetView>()?.GetZDO();
+                            if (piece == null) continue;
+                            ZDO failed = piece.GetComponent<ZNetView>()?.GetZDO();
                             if (failed != null)
                             {
                                 removed.Add(failed.m_uid);
@@ -508,7 +508,7 @@ namespace MerchantSignposts
                                 poles.Remove(failed);
                                 signs.Remove(failed);
                             }
-                            Object.Destroy(io);
+                            Object.Destroy(piece);
                         }
                 }
             }
@@ -869,10 +869,10 @@ namespace MerchantSignposts
             if (durable.Length > 0) return durable;
             string location = board.GetString(SignpostBuilder.LocationKey);
             Vector3 target = board.GetVec3(SignpostBuilder.TargetKey, Vector3.zero);
-            Vector3 anchor = board.GetVec3(SignpostBuilder.OriginKey, board.GetPosition());
+            Vector3 origin = board.GetVec3(SignpostBuilder.OriginKey, board.GetPosition());
             return "legacy:" + location + ":"
                    + InvariantNumbers.Format(target.x) + "," + InvariantNumbers.Format(target.z) + ":"
-                   + InvariantNumbers.Format(anchor.x) + "," + InvariantNumbers.Format(anchor.z);
+                   + InvariantNumbers.Format(origin.x) + "," + InvariantNumbers.Format(origin.z);
         }
 
         private static PlacementDecision LegacyDecision(

@@ -105,8 +105,8 @@ namespace MerchantSignposts
             foreach (var point in terrain.All)
             {
                 string id = SignpostPlan.Identity(point);
-                var announcement = point.Position;
-                var proposal = point.Position;
+                var preferred = point.Position;
+                var anchor = point.Position;
                 var board = FindBoard(lookup, unidentified, point, id);
                 bool standing = board != null;
                 bool seen = board != null &&
@@ -114,13 +114,13 @@ namespace MerchantSignposts
                 bool retired = board != null &&
                     board.GetBool(SignpostBuilder.RetiredKey, false);
                 if (board != null && board.GetVec3(SignpostBuilder.OriginKey, out var origin))
-                    announcement = origin;
+                    preferred = origin;
                 if (board != null &&
-                    board.GetVec3(SignpostBuilder.AnchorKey, out var anchor))
-                    proposal = anchor;
+                    board.GetVec3(SignpostBuilder.AnchorKey, out var clearanceAnchor))
+                    anchor = clearanceAnchor;
                 // This is taken before a stored record can replace the anchor, so it reflects the
                 // board's clearance anchor or the planned position.
-                string fingerprint = Fingerprint(point, proposal);
+                string fingerprint = Fingerprint(point, anchor);
                 // A stored decision is reused only for the same fingerprint and prefab, with a
                 // target within one unit.
                 if (store.TryGet(id, out var record) &&
@@ -128,12 +128,12 @@ namespace MerchantSignposts
                     record.LocationPrefab == point.LocationPrefab &&
                     SignpostPlan.DistanceSquared(record.Target, point.Target) < 1.0)
                 {
-                    proposal = record.Anchor;
+                    anchor = record.Anchor;
                     if (record.Outcome == ResolvedOutcome.Placed ||
                         record.Outcome == ResolvedOutcome.RetainedObstructed)
                     {
                         standing = true;
-                        announcement = record.Position;
+                        preferred = record.Position;
                     }
                     // Found and retired are only ever OR-ed in, so a stored flag cannot be cleared
                     // here.
@@ -144,8 +144,8 @@ namespace MerchantSignposts
                 {
                     Point = point,
                     Identity = id,
-                    Anchor = proposal,
-                    Preferred = announcement,
+                    Anchor = anchor,
+                    Preferred = preferred,
                     Found = seen,
                     Retired = retired,
                     HoldsSpot = standing,

@@ -535,13 +535,13 @@ namespace MerchantSignposts
             var margin = ParseWaterMargins(MerchantSignpostsPlugin.WaterMargins.Value).TryGetValue(locationPrefab, out marginValue) ? marginValue : MerchantSignpostsPlugin.WaterMargin.Value;
             if (grounded.y <= zones.m_waterLevel + margin || world.GetBiome(grounded.x, grounded.z, 0.02f, false) != world.GetBiome(anchor.x, anchor.z, 0.02f, false)) { return false; }
             float sameValue;
-            var sameMerchant = ParseMargins(MerchantSignpostsPlugin.SameMerchantKeepOuts.Value, "same-merchant keep-out").TryGetValue(locationPrefab, out sameValue) ? sameValue : MerchantSignpostsPlugin.SameMerchantKeepOut.Value;
+            var sameKeepOut = ParseMargins(MerchantSignpostsPlugin.SameMerchantKeepOuts.Value, "same-merchant keep-out").TryGetValue(locationPrefab, out sameValue) ? sameValue : MerchantSignpostsPlugin.SameMerchantKeepOut.Value;
             foreach (var pair in zones.m_locationInstances)
             {
                 var other = pair.Value;
                 if (other.m_location == null) { continue; }
-                var margin2 = other.m_location.m_prefabName == locationPrefab ? sameMerchant : Math.Max(other.m_location.m_exteriorRadius, other.m_location.m_interiorRadius) + MerchantSignpostsPlugin.LocationMargin.Value;
-                if (DistanceSquared(grounded, other.m_position) < margin2 * (double)margin2) { return false; }
+                var keepOut = other.m_location.m_prefabName == locationPrefab ? sameKeepOut : Math.Max(other.m_location.m_exteriorRadius, other.m_location.m_interiorRadius) + MerchantSignpostsPlugin.LocationMargin.Value;
+                if (DistanceSquared(grounded, other.m_position) < keepOut * (double)keepOut) { return false; }
             }
             return true;
         }
