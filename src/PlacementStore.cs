@@ -77,8 +77,7 @@ namespace MerchantSignposts
             foreach (var record in _records.Values)
             {
                 var zone = ZoneSystem.GetZone(record.Anchor);
-                List<string> list;
-                if (!grouped.TryGetValue(zone, out list)) grouped[zone] = list = new List<string>();
+                if (!grouped.TryGetValue(zone, out List<string> list)) grouped[zone] = list = new List<string>();
                 list.Add(Serialize(record));
             }
             // Zones that held records earlier but hold none now get an empty value, which clears
@@ -88,10 +87,8 @@ namespace MerchantSignposts
             if (_values != null) zones.UnionWith(_values.Keys);
             foreach (var zone in zones)
             {
-                ZDO controller;
-                if (!_controllers.TryGetValue(zone, out controller)) continue;
-                List<string> list;
-                list = grouped.TryGetValue(zone, out list) ? list : new List<string>();
+                if (!_controllers.TryGetValue(zone, out ZDO controller)) continue;
+                if (!grouped.TryGetValue(zone, out List<string> list)) list = new List<string>();
                 // Ordinal sorting makes the joined value independent of dictionary order, so an
                 // unchanged set of records compares equal in Write and is not rewritten.
                 list.Sort(StringComparer.Ordinal);
@@ -126,11 +123,10 @@ namespace MerchantSignposts
 
         private static bool Write(IReadOnlyDictionary<Vector2s, ZDO> controllers, Vector2s zone, string value)
         {
-            ZDO controller;
             // Writes only when the zone has a controller, that controller is still the object
             // registered under its uid, and the stored value differs. Ownership is claimed for
             // this session before setting.
-            if (!controllers.TryGetValue(zone, out controller) || !ReferenceEquals(ZDOMan.instance.GetZDO(controller.m_uid), controller) || controller.GetString(RecordsKey, "") == value) return false;
+            if (!controllers.TryGetValue(zone, out ZDO controller) || !ReferenceEquals(ZDOMan.instance.GetZDO(controller.m_uid), controller) || controller.GetString(RecordsKey, "") == value) return false;
             controller.SetOwner(ZDOMan.GetSessionID());
             controller.Set(RecordsKey, value);
             return true;
@@ -153,13 +149,9 @@ namespace MerchantSignposts
         {
             record = null;
             var parts = line.Split('|');
-            int outcome;
-            Vector3 target;
-            Vector3 anchor;
-            Vector3 position;
             // A line must have exactly nine fields, an outcome from 0 to 3, and three valid
             // points. Any Found or Retired text other than "1" reads as false.
-            if (parts.Length != 9 || !int.TryParse(parts[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out outcome) || !TryPoint(parts[6], out target) || !TryPoint(parts[7], out anchor) || !TryPoint(parts[8], out position) || outcome < 0 || outcome > 3) return false;
+            if (parts.Length != 9 || !int.TryParse(parts[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out int outcome) || !TryPoint(parts[6], out Vector3 target) || !TryPoint(parts[7], out Vector3 anchor) || !TryPoint(parts[8], out Vector3 position) || outcome < 0 || outcome > 3) return false;
             try
             {
                 record = new PlacementDecision
@@ -200,10 +192,7 @@ namespace MerchantSignposts
         {
             point = default(Vector3);
             var parts = value.Split(',');
-            float x;
-            float y;
-            float z;
-            if (parts.Length != 3 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y) || !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z)) return false;
+            if (parts.Length != 3 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y) || !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)) return false;
             point = new Vector3(x, y, z);
             return true;
         }

@@ -6,8 +6,6 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 using Stopwatch = System.Diagnostics.Stopwatch;
-using Math = System.Math;
-using StringComparer = System.StringComparer;
 
 namespace MerchantSignposts
 {
@@ -193,8 +191,7 @@ namespace MerchantSignposts
         /// </summary>
         private static void Write(TextWriter writer, object value)
         {
-            var s = value as string;
-            if (s != null)
+            if (value is string s)
             {
                 writer.Write('"');
                 foreach (var c in s)
@@ -214,12 +211,12 @@ namespace MerchantSignposts
                 }
                 writer.Write('"');
             }
-            else if (value is bool) writer.Write((bool)value ? "true" : "false");
-            else if (value is IDictionary<string, object>)
+            else if (value is bool flag) writer.Write(flag ? "true" : "false");
+            else if (value is IDictionary<string, object> dictionary)
             {
                 writer.Write('{');
                 var first = true;
-                foreach (var pair in (IDictionary<string, object>)value)
+                foreach (var pair in dictionary)
                 {
                     if (!first) writer.Write(',');
                     first = false;
@@ -229,11 +226,11 @@ namespace MerchantSignposts
                 }
                 writer.Write('}');
             }
-            else if (value is IEnumerable)
+            else if (value is IEnumerable sequence)
             {
                 writer.Write('[');
                 var first = true;
-                foreach (var item in (IEnumerable)value)
+                foreach (var item in sequence)
                 {
                     if (!first) writer.Write(',');
                     first = false;
@@ -241,13 +238,13 @@ namespace MerchantSignposts
                 }
                 writer.Write(']');
             }
-            else if (value is IFormattable)
+            else if (value is IFormattable formattable)
             {
                 var number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 // JSON has no NaN or Infinity, so non-finite numbers abort the export. Floats and
                 // doubles use "R" to round-trip, and integers use the default format.
                 if (double.IsNaN(number) || double.IsInfinity(number)) throw new InvalidOperationException("Non-finite JSON number");
-                writer.Write(((IFormattable)value).ToString(value is float || value is double ? "R" : null, CultureInfo.InvariantCulture));
+                writer.Write(formattable.ToString(value is float || value is double ? "R" : null, CultureInfo.InvariantCulture));
             }
             else throw new InvalidOperationException("Unsupported JSON value");
         }

@@ -172,8 +172,7 @@ namespace MerchantSignposts
             foreach (ZDO board in signs)
                 if (PlannedPiece(board) && board.GetVec3(SignpostBuilder.OriginKey, out Vector3 origin))
                 {
-                    List<ZDO> at;
-                    if (!byOrigin.TryGetValue(origin, out at)) byOrigin[origin] = at = new List<ZDO>();
+                    if (!byOrigin.TryGetValue(origin, out List<ZDO> at)) byOrigin[origin] = at = new List<ZDO>();
                     at.Add(board);
                 }
 
@@ -236,8 +235,7 @@ namespace MerchantSignposts
             var byLocation = new Dictionary<string, List<Vector3>>();
             foreach (SignpostPlan.Planned point in resolved.All)
             {
-                List<Vector3> at;
-                if (!byLocation.TryGetValue(point.LocationPrefab, out at))
+                if (!byLocation.TryGetValue(point.LocationPrefab, out List<Vector3> at))
                     byLocation[point.LocationPrefab] = at = new List<Vector3>();
                 at.Add(point.Position);
             }
@@ -253,8 +251,7 @@ namespace MerchantSignposts
                 // Each ZDO is counted once even if it appears in both lists.
                 if (!counted.Add(zdo.m_uid)) continue;
 
-                Counts count;
-                if (!counts.TryGetValue(location, out count)) counts[location] = count = new Counts();
+                if (!counts.TryGetValue(location, out Counts count)) counts[location] = count = new Counts();
                 count.Existing++;
 
                 if (reserved.Contains(zdo.m_uid))
@@ -275,12 +272,10 @@ namespace MerchantSignposts
                 // no longer planned or resolved falls through and is destroyed.
                 if (CampExists(plan, zdo))
                 {
-                    Vector3 origin;
-                    List<Vector3> rebuilt;
                     // Manual placements and seen or still-planned signposts stay beside a live camp.
-                    if (zdo.GetBool(SignpostBuilder.ManualKey) || !zdo.GetVec3(SignpostBuilder.OriginKey, out origin)
+                    if (zdo.GetBool(SignpostBuilder.ManualKey) || !zdo.GetVec3(SignpostBuilder.OriginKey, out Vector3 origin)
                         || zdo.GetBool(SignpostBuilder.SeenKey)
-                        || byLocation.TryGetValue(location, out rebuilt)
+                        || byLocation.TryGetValue(location, out List<Vector3> rebuilt)
                             && rebuilt.Exists(p => Near(p, origin))
                         || BelongsToResolved(zdo, origin, resolved)) continue;
                 }
@@ -308,8 +303,7 @@ namespace MerchantSignposts
 
             foreach (PlacementDecision decision in resolved.Decisions.Values)
             {
-                Counts count;
-                if (!counts.TryGetValue(decision.LocationPrefab, out count))
+                if (!counts.TryGetValue(decision.LocationPrefab, out Counts count))
                     counts[decision.LocationPrefab] = count = new Counts();
                 if (decision.Outcome == ResolvedOutcome.Pending) count.Pending++;
                 else if (decision.Outcome == ResolvedOutcome.Omitted) count.Omitted++;
@@ -321,7 +315,7 @@ namespace MerchantSignposts
             RepairBoards(signs, retiredPieces, signZdoIds, removed, counts);
             DestroyedStore.Flush();
 
-            foreach (System.Collections.Generic.KeyValuePair<string, Counts> c in counts)
+            foreach (KeyValuePair<string, Counts> c in counts)
                 MerchantSignpostsPlugin.Log.LogInfo(string.Format(
                     "[MerchantSignposts] sweep {0}: existing={1} pieces, destroyed={2} pieces, retired={3} pieces, unretired={4} pieces, placed={5} signposts ({6} rebuilt, {7} relocated), pending={8}, failed={9}, omitted={10}, retained-obstructed={11}, withheld={12}, repaired={13}",
                     c.Key, c.Value.Existing, c.Value.Destroyed, c.Value.Retired, c.Value.Unretired,
@@ -445,9 +439,8 @@ namespace MerchantSignposts
                     {
                         string text = Merchants.SignText(point.LocationPrefab, point.Label);
                         Vector3 anchor = decision != null ? decision.Anchor : point.OriginalPosition;
-                        SignpostBuilder.Result built;
                         if (!SignpostBuilder.TryPlace(point.Position, height, point.Target, point.LocationPrefab,
-                                text, false, out built, point.PointingTarget, identity, anchor))
+                                text, false, out SignpostBuilder.Result built, point.PointingTarget, identity, anchor))
                             continue;
                         // Set once the pieces exist, so the catch below can tear down a
                         // half-finished pair. It is cleared only after all bookkeeping has
@@ -549,8 +542,7 @@ namespace MerchantSignposts
 
         internal static bool CampExists(SignpostPlan plan, string prefab, Vector3 target)
         {
-            List<Vector3> live;
-            return plan.LiveTargets.TryGetValue(prefab, out live) && live.Exists(p => Near(p, target));
+            return plan.LiveTargets.TryGetValue(prefab, out List<Vector3> live) && live.Exists(p => Near(p, target));
         }
 
         // A retired signpost whose camp is live again gets its normal text and state back, together
@@ -561,20 +553,18 @@ namespace MerchantSignposts
             var revived = new List<ZDO>();
             foreach (ZDO zdo in Combine(poles, signs))
             {
-                Vector3 origin;
                 // TryLabel makes revival require the location to still be in the merchant table.
                 if (!PlannedPiece(zdo) || !zdo.GetBool(SignpostBuilder.RetiredKey) || revived.Contains(zdo)
                     || !CampExists(plan, zdo)
                     || !Merchants.TryLabel(zdo.GetString(SignpostBuilder.LocationKey), out string _)
-                    || !zdo.GetVec3(SignpostBuilder.OriginKey, out origin)) continue;
+                    || !zdo.GetVec3(SignpostBuilder.OriginKey, out Vector3 origin)) continue;
                 bool isBoard = boardIds.Contains(zdo.m_uid);
                 List<ZDO> partners;
-                List<ZDO> boardsHere;
                 // Boards look up poles by scanning the list. Poles look up boards through the
                 // exact-origin dictionary.
                 if (isBoard)
                     partners = poles.FindAll(post => Pair(post, zdo, origin));
-                else if (boardsByOrigin.TryGetValue(origin, out boardsHere))
+                else if (boardsByOrigin.TryGetValue(origin, out List<ZDO> boardsHere))
                     partners = boardsHere.FindAll(other => Pair(zdo, other, origin));
                 else
                     partners = new List<ZDO>();
@@ -605,8 +595,7 @@ namespace MerchantSignposts
                     decision.Retired = false;
                     store.Put(decision);
                 }
-                Counts count;
-                if (!counts.TryGetValue(location, out count)) counts[location] = count = new Counts();
+                if (!counts.TryGetValue(location, out Counts count)) counts[location] = count = new Counts();
                 count.Unretired++;
             }
         }
@@ -664,11 +653,10 @@ namespace MerchantSignposts
                 if (claimed.Contains(decision.Identity)) continue;
                 foreach (ZDO zdo in Combine(poles, signs))
                 {
-                    Vector3 anchor;
                     if (!PlannedPiece(zdo) || zdo.GetString(SignpostBuilder.IdentityKey).Length > 0
                         || zdo.GetString(SignpostBuilder.LocationKey) != decision.LocationPrefab
                         || !Near(zdo.GetVec3(SignpostBuilder.TargetKey, Vector3.zero), decision.Target)
-                        || !zdo.GetVec3(SignpostBuilder.OriginKey, out anchor)
+                        || !zdo.GetVec3(SignpostBuilder.OriginKey, out Vector3 anchor)
                         || !Near(anchor, decision.Anchor)) continue;
                     BackfillIdentity(zdo, decision.Identity, decision.Anchor);
                 }
@@ -733,13 +721,11 @@ namespace MerchantSignposts
                                    || pole.GetBool(SignpostBuilder.RetiredKey);
                 if (!counts.TryGetValue(location, out Counts count))
                     counts[location] = count = new Counts();
-                Bounds ownEnvelope;
-                bool clear;
                 // Until the anchor's controller is known and the envelope can be checked, the pair
                 // stays where it is as Pending.
                 if (!store.HasController(anchor)
-                    || !SignpostBuilder.TryEnvelope(origin, origin.y, location, out ownEnvelope)
-                    || !resolved.Obstacles.TryClear(ownEnvelope, generated, false, out clear))
+                    || !SignpostBuilder.TryEnvelope(origin, origin.y, location, out Bounds ownEnvelope)
+                    || !resolved.Obstacles.TryClear(ownEnvelope, generated, false, out bool clear))
                 {
                     count.Pending++;
                     SaveLegacy(resolved, store,
@@ -768,18 +754,15 @@ namespace MerchantSignposts
                     // origin. A probe close to the origin can still be rejected.
                     if (SignpostPlan.DistanceSquared(probe, anchor) > (double)radius * radius)
                         return PlacementSearch.Probe.Rejected;
-                    Vector3 candidate;
-                    if (!terrain.TryRelocateLegacy(location, target, anchor, probe, out candidate))
+                    if (!terrain.TryRelocateLegacy(location, target, anchor, probe, out Vector3 candidate))
                         return PlacementSearch.Probe.Rejected;
                     // A minimum of 0 turns the spacing check off. Pending, obstructed and adopted
                     // pairs also reserve their spots.
                     if (minimum > 0f && reserved.Exists(other =>
                             SignpostPlan.DistanceSquared(other, candidate) < (double)minimum * minimum))
                         return PlacementSearch.Probe.Rejected;
-                    Bounds envelope;
-                    bool probeClear;
-                    if (!SignpostBuilder.TryEnvelope(candidate, candidate.y, location, out envelope)
-                        || !resolved.Obstacles.TryClear(envelope, generated, true, out probeClear))
+                    if (!SignpostBuilder.TryEnvelope(candidate, candidate.y, location, out Bounds envelope)
+                        || !resolved.Obstacles.TryClear(envelope, generated, true, out bool probeClear))
                         return PlacementSearch.Probe.Unknown;
                     // grounded ends up holding the last probe found clear, and that is where the
                     // pair is rebuilt.
@@ -809,10 +792,9 @@ namespace MerchantSignposts
                 {
                     // Keep the sign's own text if no expected text is known for it.
                     string text = Merchants.ExpectedText(board) ?? board.GetString(ZDOVars.s_text, "");
-                    SignpostBuilder.Result rebuilt;
                     // On failure nothing is saved to the store, and the old pair stays in place.
                     if (!SignpostBuilder.TryPlace(grounded, BuildGround.Height(grounded), target, location,
-                            text, false, out rebuilt, pointed, identity, anchor))
+                            text, false, out SignpostBuilder.Result rebuilt, pointed, identity, anchor))
                     { count.Obstructed++; reserved.Add(origin); continue; }
                     ZDO newPole = rebuilt.Pole.GetComponent<ZNetView>().GetZDO();
                     ZDO newBoard = rebuilt.Sign.GetComponent<ZNetView>().GetZDO();
@@ -852,8 +834,7 @@ namespace MerchantSignposts
 
         private static bool Pair(ZDO post, ZDO board, Vector3 origin)
         {
-            Vector3 actual;
-            return PlannedPiece(post) && post.GetVec3(SignpostBuilder.OriginKey, out actual)
+            return PlannedPiece(post) && post.GetVec3(SignpostBuilder.OriginKey, out Vector3 actual)
                 && Near(actual, origin)
                 && post.GetString(SignpostBuilder.LocationKey) == board.GetString(SignpostBuilder.LocationKey)
                 && Near(post.GetVec3(SignpostBuilder.TargetKey, Vector3.zero),

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
@@ -37,7 +36,7 @@ namespace MerchantSignposts
             // The cache holds while the same instance dictionary object is in use and its count is
             // unchanged; replacing the dictionary or adding or removing a location forces a
             // rebuild.
-            if (_cached != null && _instances == (object)instances && _instanceCount == instances.Count) { return _cached; }
+            if (_cached != null && _instances == instances && _instanceCount == instances.Count) { return _cached; }
             var planned = Build(zones, WorldGenerator.instance);
             _cached = planned;
             _instances = instances;
@@ -211,26 +210,18 @@ namespace MerchantSignposts
                 var location = pair.Value;
                 if (location.m_location == null) { continue; }
                 var prefab = location.m_location.m_prefabName;
-                List<Vector3> live;
                 // LiveTargets collects every location prefab, including those that are not
                 // merchants.
-                if (!plan.LiveTargets.TryGetValue(prefab, out live)) { plan.LiveTargets[prefab] = live = new List<Vector3>(); }
+                if (!plan.LiveTargets.TryGetValue(prefab, out List<Vector3> live)) { plan.LiveTargets[prefab] = live = new List<Vector3>(); }
                 live.Add(location.m_position);
-                string label;
-                if (!merchants.TryGetValue(prefab, out label)) { continue; }
-                List<Vector3> targets;
-                if (!plan.Targets.TryGetValue(prefab, out targets)) { plan.Targets[prefab] = targets = new List<Vector3>(); }
+                if (!merchants.TryGetValue(prefab, out string label)) { continue; }
+                if (!plan.Targets.TryGetValue(prefab, out List<Vector3> targets)) { plan.Targets[prefab] = targets = new List<Vector3>(); }
                 targets.Add(location.m_position);
-                Tally tally;
-                if (!plan.Tallies.TryGetValue(prefab, out tally)) { plan.Tallies[prefab] = tally = new Tally(); }
-                float margin;
-                var instanceMargin = margins.TryGetValue(prefab, out margin) ? margin : globalMargin;
-                float keepOut;
-                var instanceKeepOut = sameKeepOuts.TryGetValue(prefab, out keepOut) ? keepOut : sameKeepOut;
-                Heightmap.Biome configuredBiome;
-                var biome = biomes.TryGetValue(prefab, out configuredBiome) ? configuredBiome : location.m_location.m_biome;
-                Trail trail;
-                var instanceTrail = trails.TryGetValue(prefab, out trail) ? trail : globalTrail;
+                if (!plan.Tallies.TryGetValue(prefab, out Tally tally)) { plan.Tallies[prefab] = tally = new Tally(); }
+                var instanceMargin = margins.TryGetValue(prefab, out float margin) ? margin : globalMargin;
+                var instanceKeepOut = sameKeepOuts.TryGetValue(prefab, out float keepOut) ? keepOut : sameKeepOut;
+                var biome = biomes.TryGetValue(prefab, out Heightmap.Biome configuredBiome) ? configuredBiome : location.m_location.m_biome;
+                var instanceTrail = trails.TryGetValue(prefab, out Trail trail) ? trail : globalTrail;
                 // The id comes from the prefab and zone key, so it is stable across rebuilds of
                 // the same world.
                 var instanceId = InvariantNumbers.InstanceIdentity(prefab, pair.Key.x, pair.Key.y);
@@ -351,8 +342,7 @@ namespace MerchantSignposts
                     tally.Accepted++;
                     plan.All.Add(accept);
                     var key = ZoneSystem.GetZone(accept.Position);
-                    List<Planned> bucket;
-                    if (!plan.ByZone.TryGetValue(key, out bucket)) { plan.ByZone[key] = bucket = new List<Planned>(); }
+                    if (!plan.ByZone.TryGetValue(key, out List<Planned> bucket)) { plan.ByZone[key] = bucket = new List<Planned>(); }
                     bucket.Add(accept);
                 }
             }
@@ -367,13 +357,12 @@ namespace MerchantSignposts
         {
             // Linking is a pure projection of identity and planned geometry. It never
             // consults loaded objects.
-            var spokes = new Dictionary<ValueTuple<string, int>, List<int>>();
+            var spokes = new Dictionary<(string, int), List<int>>();
             for (var i = 0; i < All.Count; ++i)
             {
                 var point = All[i];
-                var key = new ValueTuple<string, int>(point.InstanceId, point.Spoke);
-                List<int> spoke;
-                if (!spokes.TryGetValue(key, out spoke)) { spokes[key] = spoke = new List<int>(); }
+                var key = (point.InstanceId, point.Spoke);
+                if (!spokes.TryGetValue(key, out List<int> spoke)) { spokes[key] = spoke = new List<int>(); }
                 spoke.Add(i);
             }
             foreach (var spoke in spokes.Values)
@@ -403,8 +392,7 @@ namespace MerchantSignposts
             foreach (var point in All)
             {
                 var key = ZoneSystem.GetZone(point.Position);
-                List<Planned> bucket;
-                if (!ByZone.TryGetValue(key, out bucket)) { ByZone[key] = bucket = new List<Planned>(); }
+                if (!ByZone.TryGetValue(key, out List<Planned> bucket)) { ByZone[key] = bucket = new List<Planned>(); }
                 bucket.Add(point);
             }
         }
@@ -442,8 +430,7 @@ namespace MerchantSignposts
                 }
                 All.Add(point);
                 var key = ZoneSystem.GetZone(point.Position);
-                List<Planned> bucket;
-                if (!ByZone.TryGetValue(key, out bucket)) { ByZone[key] = bucket = new List<Planned>(); }
+                if (!ByZone.TryGetValue(key, out List<Planned> bucket)) { ByZone[key] = bucket = new List<Planned>(); }
                 bucket.Add(point);
             }
         }
@@ -518,8 +505,7 @@ namespace MerchantSignposts
             if (instance != null)
             {
                 Planned source = new Planned { InstanceId = instance.Id, LocationPrefab = locationPrefab, Target = target, Position = anchor };
-                Planned moved;
-                if (TryRelocate(source, position, out moved)) { grounded = moved.Position; return true; }
+                if (TryRelocate(source, position, out Planned moved)) { grounded = moved.Position; return true; }
                 grounded = default(Vector3);
                 return false;
             }
@@ -531,11 +517,9 @@ namespace MerchantSignposts
             grounded = position;
             if (zones == null || world == null) { return false; }
             grounded.y = TerrainHeight(world, zones, grounded);
-            float marginValue;
-            var margin = ParseWaterMargins(MerchantSignpostsPlugin.WaterMargins.Value).TryGetValue(locationPrefab, out marginValue) ? marginValue : MerchantSignpostsPlugin.WaterMargin.Value;
+            var margin = ParseWaterMargins(MerchantSignpostsPlugin.WaterMargins.Value).TryGetValue(locationPrefab, out float marginValue) ? marginValue : MerchantSignpostsPlugin.WaterMargin.Value;
             if (grounded.y <= zones.m_waterLevel + margin || world.GetBiome(grounded.x, grounded.z, 0.02f, false) != world.GetBiome(anchor.x, anchor.z, 0.02f, false)) { return false; }
-            float sameValue;
-            var sameKeepOut = ParseMargins(MerchantSignpostsPlugin.SameMerchantKeepOuts.Value, "same-merchant keep-out").TryGetValue(locationPrefab, out sameValue) ? sameValue : MerchantSignpostsPlugin.SameMerchantKeepOut.Value;
+            var sameKeepOut = ParseMargins(MerchantSignpostsPlugin.SameMerchantKeepOuts.Value, "same-merchant keep-out").TryGetValue(locationPrefab, out float sameValue) ? sameValue : MerchantSignpostsPlugin.SameMerchantKeepOut.Value;
             foreach (var pair in zones.m_locationInstances)
             {
                 var other = pair.Value;
@@ -597,17 +581,15 @@ namespace MerchantSignposts
             var northEast = world.GetBiome(minX + size, minZ + size, 0.02f, false);
             if (southWest == southEast && southWest == northWest && southWest == northEast)
             {
-                Color _;
                 return world.GetBiomeHeight(southWest, position.x, position.z, out _, false, true);
             }
             // Smoothed interpolation between the heights of the four corner biomes.
             var tx = Mathf.SmoothStep(0f, 1f, (position.x - minX) / size);
             var tz = Mathf.SmoothStep(0f, 1f, (position.z - minZ) / size);
-            Color ignored;
-            var sw = world.GetBiomeHeight(southWest, position.x, position.z, out ignored, false, true);
-            var se = world.GetBiomeHeight(southEast, position.x, position.z, out ignored, false, true);
-            var nw = world.GetBiomeHeight(northWest, position.x, position.z, out ignored, false, true);
-            var ne = world.GetBiomeHeight(northEast, position.x, position.z, out ignored, false, true);
+            var sw = world.GetBiomeHeight(southWest, position.x, position.z, out _, false, true);
+            var se = world.GetBiomeHeight(southEast, position.x, position.z, out _, false, true);
+            var nw = world.GetBiomeHeight(northWest, position.x, position.z, out _, false, true);
+            var ne = world.GetBiomeHeight(northEast, position.x, position.z, out _, false, true);
             return Mathf.Lerp(Mathf.Lerp(sw, se, tx), Mathf.Lerp(nw, ne, tx), tz);
         }
 
@@ -627,8 +609,7 @@ namespace MerchantSignposts
                     if (item.Length == 0) { continue; }
                     var separator = item.IndexOf(':');
                     var key = separator > 0 ? item.Substring(0, separator).Trim().ToLowerInvariant() : "";
-                    float number;
-                    var valid = float.TryParse(separator > 0 ? item.Substring(separator + 1).Trim() : "", NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+                    var valid = float.TryParse(separator > 0 ? item.Substring(separator + 1).Trim() : "", NumberStyles.Float, CultureInfo.InvariantCulture, out float number);
                     switch (key)
                     {
                         case "spokes": if (valid) { trail.Spokes = (int)number; continue; } break;
@@ -654,9 +635,8 @@ namespace MerchantSignposts
             var margins = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in Merchants.ParsePairs(table, what))
             {
-                float margin;
                 // Negative, NaN and infinite values are rejected with a warning.
-                if (float.TryParse(pair.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out margin) && NonNegative(margin)) { margins[pair.Key] = margin; }
+                if (float.TryParse(pair.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float margin) && NonNegative(margin)) { margins[pair.Key] = margin; }
                 else { Merchants.WarnOnce("[MerchantSignposts] ignoring " + what + " '" + pair.Value + "' for " + pair.Key + ": must be a nonnegative number"); }
             }
             return margins;
@@ -672,8 +652,7 @@ namespace MerchantSignposts
                 {
                     var item = token.Trim();
                     if (item.Length == 0) { continue; }
-                    Heightmap.Biome parsed;
-                    if (Enum.TryParse(item, true, out parsed)) { biomes |= parsed; }
+                    if (Enum.TryParse(item, true, out Heightmap.Biome parsed)) { biomes |= parsed; }
                     else { Merchants.WarnOnce("[MerchantSignposts] ignoring unknown biome '" + item + "' for " + pair.Key); }
                 }
                 // A row with no recognised biome leaves that prefab on its location's own biome.
