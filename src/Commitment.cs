@@ -68,10 +68,10 @@ internal static class Commitment
 
             foreach (var entry in entries)
             {
-                var sq = piece.GetPosition() - entry.point;
+                var offset = piece.GetPosition() - entry.point;
                 // Distance is horizontal and squared. With a distance of 20, a player 12 across
                 // and 16 along is exactly 20 away (144 + 256 = 400) and commits.
-                if (sq.x * sq.x + sq.z * sq.z > distance * distance)
+                if (offset.x * offset.x + offset.z * offset.z > distance * distance)
                 {
                     continue;
                 }

@@ -49,14 +49,14 @@ internal static class Merchants
 
     internal static void Refresh()
     {
-        var zs = ZoneSystem.instance;
+        var zones = ZoneSystem.instance;
         // Before locations are generated there are no names to match against, so _merchants stays
         // null and names pass through raw.
-        if (zs == null || !zs.LocationsGenerated) return;
+        if (zones == null || !zones.LocationsGenerated) return;
         if (_merchants == null)
         {
             var all = new List<string>();
-            foreach (var loc in zs.m_locations) all.Add(loc.m_prefabName);
+            foreach (var location in zones.m_locations) all.Add(location.m_prefabName);
             _merchants = new List<Merchant>();
             // Names are matched case-insensitively against location prefabs and replaced by the
             // game's own spelling; unknown names are dropped with a warning and the last duplicate
@@ -144,18 +144,18 @@ internal static class Merchants
     internal static bool TryNearestInstance(string locationPrefab, Vector3 from, out Vector3 position, out bool placed, out int remaining)
     {
         position = Vector3.zero; placed = false; remaining = 0;
-        var zs = ZoneSystem.instance;
-        if (zs == null) return false;
+        var zones = ZoneSystem.instance;
+        if (zones == null) return false;
         var best = float.MaxValue; var found = false;
-        foreach (var pair in zs.m_locationInstances)
+        foreach (var pair in zones.m_locationInstances)
         {
-            var loc = pair.Value;
-            if (loc.m_location == null || loc.m_location.m_prefabName != locationPrefab) continue;
+            var location = pair.Value;
+            if (location.m_location == null || location.m_location.m_prefabName != locationPrefab) continue;
             // Counts every instance of this prefab, not just the nearest; strict less-than keeps
             // the first of equally near instances.
             remaining++;
-            var d = Vector3.Distance(from, loc.m_position);
-            if (d < best) { best = d; position = loc.m_position; placed = loc.m_placed; found = true; }
+            var distance = Vector3.Distance(from, location.m_position);
+            if (distance < best) { best = distance; position = location.m_position; placed = location.m_placed; found = true; }
         }
         return found;
     }

@@ -86,7 +86,7 @@ internal static class SignTrigger
         var log = MerchantSignpostsPlugin.Log;
         var author = sign.GetString(ZDOVars.s_author, "");
         var signAt = sign.GetPosition();
-        log.LogInfo($"[MerchantSignposts] trigger '{argument}' on sign {sign.m_uid} at {F(signAt)} by '{author}'");
+        log.LogInfo($"[MerchantSignposts] trigger '{argument}' on sign {sign.m_uid} at {Format(signAt)} by '{author}'");
 
         // A blank author never counts as an admin.
         if (MerchantSignpostsPlugin.RequireAdmin.Value && !IsAdmin(author))
@@ -117,7 +117,7 @@ internal static class SignTrigger
         float ground = WorldGenerator.instance != null && ZoneSystem.instance != null
             ? BuildGround.Height(signAt) : signAt.y;
         float distance = Vector3.Distance(signAt, at);
-        log.LogInfo($"[MerchantSignposts] {merchant.Label}: nearest instance at {F(at)}, {distance:F0} m, " +
+        log.LogInfo($"[MerchantSignposts] {merchant.Label}: nearest instance at {Format(at)}, {distance:F0} m, " +
                     $"placed={placed}, remaining={remaining}; ground={ground:F2} signY={signAt.y:F2}");
 
         var text = Merchants.SignText(merchant.LocationPrefab, merchant.Label);
@@ -128,7 +128,7 @@ internal static class SignTrigger
             return;
         }
         log.LogInfo($"[MerchantSignposts] placed '{text}' yaw={result.SignRotation.eulerAngles.y:F0} " +
-                    $"pole={F(result.PolePosition)} sign={F(result.SignPosition)}");
+                    $"pole={Format(result.PolePosition)} sign={Format(result.SignPosition)}");
         // The trigger sign is removed only after a successful placement; on every failure it keeps
         // its reply instead.
         DestructionAttribution.Destroy(sign);
@@ -151,5 +151,5 @@ internal static class SignTrigger
         sign.Set(ZDOVars.s_text, message);
     }
 
-    private static string F(Vector3 v) => $"({v.x:F1}, {v.y:F1}, {v.z:F1})";
+    private static string Format(Vector3 v) => $"({v.x:F1}, {v.y:F1}, {v.z:F1})";
 }
